@@ -40,7 +40,7 @@ namespace RenvaTo
         {
             // limit is clamped to 1..10; for example 0 becomes 1 and 50 becomes 10.
             limit=Math.Max(1,Math.Min(10,limit));
-            string url = "https://service.example/api/random.php?lang=pl&pool=" + Uri.EscapeDataString(pool) + "&limit=" + limit.ToString(CultureInfo.InvariantCulture);
+            string url = AppInfo.ApiBaseUrl + "random.php?lang=pl&pool=" + Uri.EscapeDataString(pool) + "&limit=" + limit.ToString(CultureInfo.InvariantCulture);
             if (exclude != null && exclude.Count > 0)
             {
                 System.Collections.Generic.List<string> ids = new System.Collections.Generic.List<string>();
@@ -109,7 +109,7 @@ namespace RenvaTo
 
         public ApiHealthResponse Health()
         {
-            string response = Get("https://service.example/api/health.php");
+            string response = Get(AppInfo.ApiBaseUrl + "health.php");
             return json.Deserialize<ApiHealthResponse>(response);
         }
 
@@ -145,7 +145,7 @@ namespace RenvaTo
                 {
                     client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
                     string payload = json.Serialize(data);
-                    string response = client.UploadString("https://service.example/api/" + endpoint, "POST", payload);
+                    string response = client.UploadString(AppInfo.ApiBaseUrl + endpoint, "POST", payload);
                     ApiGenericResponse parsed = json.Deserialize<ApiGenericResponse>(response);
                     // A null deserialization becomes ok=false with error "bad_response", so
                     // callers never get null.
@@ -215,5 +215,38 @@ namespace RenvaTo
         public int format { get; set; }
         public string key { get; set; }
         public System.Collections.Generic.List<JokeItem> jokes { get; set; }
+    }
+
+    sealed class JokeItem
+    {
+        public long id { get; set; }
+        public string text { get; set; }
+        public string pool { get; set; }
+        public string language { get; set; }
+        public System.Collections.Generic.List<string> tags { get; set; }
+        public int up_votes { get; set; }
+        public int down_votes { get; set; }
+    }
+
+    sealed class ApiRandomResponse
+    {
+        public bool ok { get; set; }
+        public System.Collections.Generic.List<JokeItem> jokes { get; set; }
+    }
+
+    sealed class ApiGenericResponse
+    {
+        public bool ok { get; set; }
+        public string error { get; set; }
+        public string message { get; set; }
+        public int retry_after { get; set; }
+        public bool already_reported { get; set; }
+    }
+
+    sealed class ApiHealthResponse
+    {
+        public bool ok { get; set; }
+        public string db { get; set; }
+        public string version { get; set; }
     }
 }

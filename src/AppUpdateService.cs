@@ -39,7 +39,7 @@ namespace RenvaTo
         {
             using (TimeoutWebClient client = NewClient(15000))
             {
-                string response = client.DownloadString("https://service.example/api/app-update.php");
+                string response = client.DownloadString(AppInfo.ApiBaseUrl + "app-update.php");
                 AppUpdateInfo parsed = json.Deserialize<AppUpdateInfo>(response);
                 Validate(parsed);
                 latest = parsed;
@@ -152,8 +152,10 @@ namespace RenvaTo
             if (hash.Length != 64) throw new InvalidDataException("Brak prawidłowej sumy kontrolnej aktualizacji.");
             foreach (char c in hash) if (!Uri.IsHexDigit(c)) throw new InvalidDataException("Nieprawidłowa suma kontrolna aktualizacji.");
             Uri uri;
-            // Only HTTPS links on the service host are accepted.
-            if (!Uri.TryCreate(info.download_url, UriKind.Absolute, out uri) || uri.Scheme != Uri.UriSchemeHttps || !string.Equals(uri.Host, "service.example", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Nieprawidłowy adres aktualizacji.");
+            // Only links with the API's scheme and host are accepted (HTTPS on service.example by
+            // default).
+            Uri api = new Uri(AppInfo.ApiBaseUrl);
+            if (!Uri.TryCreate(info.download_url, UriKind.Absolute, out uri) || uri.Scheme != api.Scheme || !string.Equals(uri.Host, api.Host, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Nieprawidłowy adres aktualizacji.");
             string expectedFile = "RenvaTo_v" + info.version + ".zip";
             if (!string.Equals(Path.GetFileName(uri.AbsolutePath), expectedFile, StringComparison.Ordinal)) throw new InvalidDataException("Adres wskazuje nieprawidłową paczkę aktualizacji.");
             if (info.size < 1024 || info.size > 26214400) throw new InvalidDataException("Nieprawidłowy rozmiar aktualizacji.");
@@ -174,5 +176,26 @@ namespace RenvaTo
         /// </summary>
         private static bool IsNewer(string candidate, string current) { Version a, b; return Version.TryParse(candidate, out a) && Version.TryParse(current, out b) && a.CompareTo(b) > 0; }
         private static string Sha256(string path) { using(FileStream f=File.OpenRead(path))using(SHA256 sha=SHA256.Create()){byte[] hash=sha.ComputeHash(f);StringBuilder sb=new StringBuilder(hash.Length*2);foreach(byte b in hash)sb.Append(b.ToString("x2",CultureInfo.InvariantCulture));return sb.ToString();}}
+    }
+
+    sealed class AppUpdateInfo
+    {
+        public bool ok { get; set; }
+        public string product { get; set; }
+        public string version { get; set; }
+        public string download_url { get; set; }
+        public long size { get; set; }
+        public string sha256 { get; set; }
+        public string installer_name { get; set; }
+        public long installer_size { get; set; }
+        public string installer_sha256 { get; set; }
+        public string notes { get; set; }
+    }
+
+    sealed class AppUpdateCacheData
+    {
+        public int format { get; set; }
+        public string checked_at { get; set; }
+        public AppUpdateInfo latest { get; set; }
     }
 }

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 
 namespace RenvaTo
 {
@@ -542,5 +543,62 @@ namespace RenvaTo
     {
         public JokeItem Joke;
         public string Mp3File;
+    }
+
+    internal static class Program
+    {
+        private static readonly string LockFile = Path.Combine(AppInfo.DataDirectory, "instance.lock");
+        private static readonly string ActivationFile = Path.Combine(AppInfo.DataDirectory, "activate.request");
+        private static FileStream instanceLock;
+
+        [STAThread]
+        private static void Main()
+        {
+            // A second start leaves a request for the running instance to show its window, and ends.
+            if (!TryLockInstance())
+            {
+                try { File.WriteAllText(ActivationFile, DateTime.Now.ToString("o", CultureInfo.InvariantCulture)); }
+                catch (Exception ex) { AppLog.Exception("Prośba o pokazanie okna", ex); }
+                return;
+            }
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new TrayAppContext());
+        }
+
+        /// <summary>
+        /// The lock on the lock file is held by this process until it ends.
+        /// </summary>
+        internal static bool TryLockInstance()
+        {
+            FileStream stream = null;
+            try
+            {
+                Directory.CreateDirectory(AppInfo.DataDirectory);
+                stream = new FileStream(LockFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                stream.Lock(0, 1);
+                instanceLock = stream;
+                return true;
+            }
+            catch (IOException)
+            {
+                if (stream != null) stream.Dispose();
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// True once for each request left by a second start.
+        /// </summary>
+        public static bool ActivationRequested()
+        {
+            try
+            {
+                if (!File.Exists(ActivationFile)) return false;
+                File.Delete(ActivationFile);
+                return true;
+            }
+            catch { return false; }
+        }
     }
 }
