@@ -51,8 +51,10 @@ namespace RenvaTo
             }
             catch (Exception ex) { AppLog.Exception("Odczyt ustawień", ex); }
             if (settings == null) settings = new AppSettings();
-            // The serializer stores times in UTC, so a saved pause is turned back into local time.
-            settings.PauseUntil = settings.PauseUntil.Year <= 1 ? DateTime.MinValue : settings.PauseUntil.ToLocalTime();
+            // The serializer stores times in UTC, so a saved pause is turned back into local time;
+            // a pause already over, like the serializer's form of DateTime.MinValue, means none.
+            DateTime pause = settings.PauseUntil.ToLocalTime();
+            settings.PauseUntil = pause <= DateTime.Now ? DateTime.MinValue : pause;
             if (string.IsNullOrWhiteSpace(settings.DeviceId)) settings.DeviceId = Guid.NewGuid().ToString();
             return settings;
         }
