@@ -24,11 +24,13 @@ dotnet build stubs/server/Server.csproj -nologo -v q -o build/server
 
 # The stand-in server picks a free port on 127.0.0.1 and prints its address first.
 [ "$mode" = test ] && set -- --rate-limit 20 "$@"
+rm -f build/server.out
 build/server/RenvaToStubServer --installer build/installer/RenvaToSetup.exe "$@" > build/server.out 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 for _ in $(seq 100); do [ -s build/server.out ] && break; sleep 0.1; done
 url=$(head -n 1 build/server.out)
+[[ $url == http://* ]] || { echo "stand-in server did not start:"; cat build/server.out; exit 1; }
 export RENVATO_API_URL="${url}api/"
 export RENVATO_SPEECH_URL="${url/http:/ws:}consumer/speech/synthesize/readaloud/edge/v1"
 export WINMM_STUB_LOG=${WINMM_STUB_LOG:-$PWD/build/winmm.log}
@@ -36,7 +38,7 @@ export WINMM_STUB_LOG=${WINMM_STUB_LOG:-$PWD/build/winmm.log}
 if [ "$mode" = test ]; then
   XDG_DATA_HOME=$(mktemp -d)
   export XDG_DATA_HOME
-  xvfb-run -a dotnet test tests/RenvaTo.Tests.csproj -nologo
+  timeout 1200 xvfb-run -a dotnet test tests/RenvaTo.Tests.csproj -nologo
 else
   cd src/bin/Debug/net48
   if [ -n "${DISPLAY:-}" ]; then mono RenvaTo.exe; else xvfb-run -a mono RenvaTo.exe; fi

@@ -345,8 +345,7 @@ namespace RenvaTo.Tests
                     app.CheckOrDownloadUpdate();
                     Assert.True(Ui.Until(() => Ui.Get<bool>(app, "disposed")));
                     string log = Path.Combine(AppInfo.UpdatesDirectory, "installer.log");
-                    Assert.True(Ui.Until(() => File.Exists(log), 20000));
-                    Assert.Contains("version 0.1.20 args /S", File.ReadAllText(log));
+                    Assert.True(Ui.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("version 0.1.20 args /S")));
                 }
             });
         }
