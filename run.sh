@@ -23,7 +23,9 @@ dotnet build stubs/installer/Installer.csproj -nologo -v q -o build/installer
 dotnet build stubs/server/Server.csproj -nologo -v q -o build/server
 
 # The stand-in server picks a free port on 127.0.0.1 and prints its address first.
+# A start keeps port 18080 while it is free, so addresses the program saved stay valid.
 [ "$mode" = test ] && set -- --rate-limit 20 "$@"
+[ "$mode" = start ] && ! (: <>/dev/tcp/127.0.0.1/18080) 2>/dev/null && set -- --port 18080 "$@"
 rm -f build/server.out
 build/server/RenvaToStubServer --installer build/installer/RenvaToSetup.exe "$@" > build/server.out 2>&1 &
 server=$!
