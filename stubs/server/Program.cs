@@ -45,8 +45,12 @@ static class StubServer
         using (MemoryStream zip = new MemoryStream())
         {
             using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-            using (Stream entry = archive.CreateEntry(installerName, CompressionLevel.NoCompression).Open())
-                entry.Write(installer);
+            {
+                // A fixed time keeps the package's bytes and sha256 the same at every start.
+                ZipArchiveEntry entry = archive.CreateEntry(installerName, CompressionLevel.NoCompression);
+                entry.LastWriteTime = new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
+                using (Stream stream = entry.Open()) stream.Write(installer);
+            }
             package = zip.ToArray();
         }
 
