@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -20,6 +21,7 @@ namespace RenvaTo.Tests
     internal static class Ui
     {
         private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+        private static readonly List<Thread> Workers = new List<Thread>();
 
         static Ui()
         {
@@ -95,11 +97,17 @@ namespace RenvaTo.Tests
             AppSettings settings = new AppSettings { FirstRunCompleted = true };
             if (change != null) change(settings);
             settings.Save();
-            return new TrayAppContext();
+            TrayAppContext app = new TrayAppContext();
+            Workers.Add(Get<Thread>(Get<JokeBuffer>(app, "buffer"), "worker"));
+            return app;
         }
 
         public static void Reset()
         {
+            // A disposed app's buffer thread may still finish a download and save its stock; it
+            // must end before the next test's files are made.
+            foreach (Thread worker in Workers) worker.Join(60000);
+            Workers.Clear();
             foreach (string file in new[] { AppInfo.SettingsFile, AppInfo.HistoryFile, AppInfo.FavoritesFile, AppInfo.BlockedFile, AppInfo.OfflineJokesFile, AppInfo.PreferenceProfileFile, AppInfo.UpdateStateFile })
                 File.Delete(file);
         }
