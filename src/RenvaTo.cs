@@ -481,9 +481,10 @@ namespace RenvaTo
             stop = true;
             wake.Set();
             // Waits at most 1.5 s; the thread is a background thread, so one still busy in a
-            // network call does not hold up process exit.
+            // network call does not hold up process exit. Such a thread still waits on the wake
+            // event afterwards, so the event is only disposed once the thread has ended.
             try { if (worker != null && worker.IsAlive) worker.Join(1500); } catch { }
-            wake.Dispose();
+            if (worker == null || !worker.IsAlive) wake.Dispose();
         }
     }
 

@@ -66,6 +66,19 @@ namespace RenvaTo.Tests
                 Assert.Equal(0, buffer.RetryAfterSeconds);
                 Assert.False(buffer.ConnectionProblem);
             }
+            // A worker still busy when Dispose stops waiting for it ends afterwards without meeting a
+            // disposed event.
+            JokeBuffer busy = new JokeBuffer(new ApiClient("x"), new RecentTracker(), new JokeStateStore(), new HumorPreferenceProfile(), new AppSettings { Enabled = false });
+            Thread worker = Ui.Get<Thread>(busy, "worker");
+            string log = File.ReadAllText(AppInfo.LogFile);
+            lock (Ui.Get<object>(busy, "sync"))
+            {
+                busy.NotifyJokeRestored();
+                Thread.Sleep(200);
+                busy.Dispose();
+            }
+            Assert.True(worker.Join(5000));
+            Assert.DoesNotContain("ObjectDisposedException", File.ReadAllText(AppInfo.LogFile).Substring(log.Length));
         }
 
         [Fact]
