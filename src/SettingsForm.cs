@@ -57,9 +57,12 @@ namespace RenvaTo
             sapi = new RadioButton { Text = "Głos systemowy offline", AutoSize = true, Location = new System.Drawing.Point(280, 44), Checked = original.SpeechEngine == "sapi", ForeColor = ModernUi.Text };
             // A voice counts as male when its name contains "Marek". Saving writes one of the two
             // fixed voice names, so any other stored voice is replaced.
-            female = new RadioButton { Text = "Głos kobiecy", AutoSize = true, Location = new System.Drawing.Point(16, 82), Checked = !original.SpeechVoice.Contains("Marek"), ForeColor = ModernUi.Text };
-            male = new RadioButton { Text = "Głos męski", AutoSize = true, Location = new System.Drawing.Point(170, 82), Checked = original.SpeechVoice.Contains("Marek"), ForeColor = ModernUi.Text };
-            v.Controls.AddRange(new Control[] { neural, sapi, female, male });
+            female = new RadioButton { Text = "Głos kobiecy", AutoSize = true, Location = new System.Drawing.Point(6, 9), Checked = !original.SpeechVoice.Contains("Marek"), ForeColor = ModernUi.Text };
+            male = new RadioButton { Text = "Głos męski", AutoSize = true, Location = new System.Drawing.Point(160, 9), Checked = original.SpeechVoice.Contains("Marek"), ForeColor = ModernUi.Text };
+            // The voice pair sits in its own panel, so choosing a voice does not uncheck the engine.
+            var gender = new Panel { Location = new System.Drawing.Point(10, 73), Size = new System.Drawing.Size(320, 38), BackColor = ModernUi.Surface };
+            gender.Controls.AddRange(new Control[] { female, male });
+            v.Controls.AddRange(new Control[] { neural, sapi, gender });
             v.Controls.Add(new Label { Text = "Głośność", AutoSize = true, Location = new System.Drawing.Point(16, 128), ForeColor = ModernUi.Muted });
             volume = N(95, 124, original.SpeechVolume, 0, 100); v.Controls.Add(volume);
             v.Controls.Add(new Label { Text = "Bufor głosu", AutoSize = true, Location = new System.Drawing.Point(250, 128), ForeColor = ModernUi.Muted });

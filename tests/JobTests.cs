@@ -276,6 +276,12 @@ namespace RenvaTo.Tests
                     Ui.Get<CheckBox>(main, "autostart").Checked = false;
                     Ui.Call(main, "SaveSettings", null, EventArgs.Empty);
                     Assert.Null(RunValue());
+                    using (SettingsForm form = new SettingsForm(saved))
+                    {
+                        Ui.Get<RadioButton>(form, "male").Checked = true;
+                        Ui.Call(form, "Save", null, EventArgs.Empty);
+                        Assert.Equal(new[] { "sapi", "pl-PL-MarekNeural" }, new[] { form.Result.SpeechEngine, form.Result.SpeechVoice });
+                    }
                 }
             });
         }
