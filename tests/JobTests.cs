@@ -383,6 +383,19 @@ namespace RenvaTo.Tests
                 Assert.True(buffer.AuthorizationProblem);
                 Assert.Equal("API odrzuciło autoryzację aplikacji", buffer.LastErrorText);
             }
+            Ui.Run(() =>
+            {
+                using (TrayAppContext app = Ui.NewApp())
+                using (Ui.Answer(DialogResult.OK))
+                {
+                    // With no stock either, a failed scheduled fetch waits a whole interval.
+                    Ui.Call(Ui.Get<JokeBuffer>(app, "buffer"), "MarkNetworkFailure", new ApiRequestException("x", 403, "unsupported_version", 0, null));
+                    Ui.Set(app, "nextDue", DateTime.Now);
+                    Ui.Call(app, "TimerTick", null, EventArgs.Empty);
+                    Assert.True(Ui.Until(() => !Ui.Get<bool>(app, "fetching")));
+                    Assert.True(Ui.Get<DateTime>(app, "nextDue") > DateTime.Now);
+                }
+            });
         }
 
         [Fact]
