@@ -14,6 +14,7 @@ namespace RenvaTo
         private volatile bool speaking;
         private volatile bool cancelled;
         private Thread worker;
+        private volatile int reading;
         private object activeVoice;
         private Type activeVoiceType;
 
@@ -47,9 +48,15 @@ namespace RenvaTo
             if (string.IsNullOrWhiteSpace(text)) return;
             SpeakAsyncCancelAll();
             // Reset only after cancelling the previous reading, otherwise the new worker could see
-            // the old cancel request and skip speaking.
-            cancelled = false;
-            speaking = true;
+            // the old cancel request and skip speaking. A worker that has not stored its voice yet
+            // cannot be purged, so it checks its reading number before speaking instead.
+            int current;
+            lock (sync)
+            {
+                current = ++reading;
+                cancelled = false;
+                speaking = true;
+            }
             string textCopy = text;
             worker = new Thread(delegate()
             {
@@ -67,15 +74,19 @@ namespace RenvaTo
                     voice = Activator.CreateInstance(voiceType);
                     lock (sync)
                     {
-                        activeVoice = voice;
-                        activeVoiceType = voiceType;
+                        // A newer reading's voice already stored here must stay reachable for a purge.
+                        if (current == reading)
+                        {
+                            activeVoice = voice;
+                            activeVoiceType = voiceType;
+                        }
                     }
                     SetProperty(voice, voiceType, "Volume", volume);
                     SetProperty(voice, voiceType, "Rate", rate);
                     TrySelectPreferredVoice(voice, voiceType, language);
                     // Flags 0 make Speak synchronous, so this thread stays busy until the text
                     // ends or a purge from SpeakAsyncCancelAll interrupts it.
-                    if (!cancelled) voiceType.InvokeMember("Speak", BindingFlags.InvokeMethod, null, voice, new object[] { textCopy, 0 });
+                    if (!cancelled && current == reading) voiceType.InvokeMember("Speak", BindingFlags.InvokeMethod, null, voice, new object[] { textCopy, 0 });
                 }
                 catch { }
                 finally
@@ -95,8 +106,9 @@ namespace RenvaTo
                         try { Marshal.FinalReleaseComObject(voice); }
                         catch { }
                     }
-                    // Cleared last so IsSpeaking stays true until the COM voice has been released.
-                    speaking = false;
+                    // Cleared last so IsSpeaking stays true until the COM voice has been released,
+                    // and only by the newest reading's worker.
+                    lock (sync) { if (current == reading) speaking = false; }
                 }
             });
             worker.IsBackground = true;
