@@ -269,14 +269,17 @@ namespace RenvaTo
         }
 
         /// <summary>
-        /// Reads without taking Sync, so it can run at the same moment as a rewrite in Add or
-        /// Remove.
+        /// Reads under Sync, so it never meets a half-written file from Add or Remove.
         /// </summary>
         public static List<HistoryEntry> Load(int max)
         {
             List<HistoryEntry> result = new List<HistoryEntry>();
-            if (!File.Exists(AppInfo.HistoryFile)) return result;
-            string[] lines = File.ReadAllLines(AppInfo.HistoryFile, Encoding.UTF8);
+            string[] lines;
+            lock (Sync)
+            {
+                if (!File.Exists(AppInfo.HistoryFile)) return result;
+                lines = File.ReadAllLines(AppInfo.HistoryFile, Encoding.UTF8);
+            }
             foreach (string line in lines)
             {
                 // The limit of 4 keeps tabs inside the text field from splitting it further.
