@@ -19,9 +19,9 @@ namespace RenvaTo
         {
             get
             {
-                // Only a manifest strictly newer than the running version "0.1.19" is offered; a
+                // Only a manifest strictly newer than the running version is offered; a
                 // cached or fetched older or equal version yields null.
-                if (latest == null || !IsNewer(latest.version, "0.1.19")) return null;
+                if (latest == null || !IsNewer(latest.version, AppInfo.Version)) return null;
                 return latest;
             }
         }
@@ -53,7 +53,7 @@ namespace RenvaTo
             Validate(info);
             // Re-validated here because the caller may pass an info object that never went through
             // CheckNow.
-            if (!IsNewer(info.version, "0.1.19")) throw new InvalidOperationException("Ta wersja nie jest nowsza od zainstalowanej.");
+            if (!IsNewer(info.version, AppInfo.Version)) throw new InvalidOperationException("Ta wersja nie jest nowsza od zainstalowanej.");
             Directory.CreateDirectory(AppInfo.UpdatesDirectory);
             Uri uri = new Uri(info.download_url);
             // Validate already required this name to equal "RenvaTo_v{version}.zip", so the file
@@ -138,7 +138,7 @@ namespace RenvaTo
                 File.Move(updateTemporary, AppInfo.UpdateStateFile);
             } catch (Exception ex) { AppLog.Exception("Zapis informacji o aktualizacji", ex); }
         }
-        private static TimeoutWebClient NewClient(int timeout) { return new TimeoutWebClient(timeout) { Encoding = Encoding.UTF8, Headers = { [HttpRequestHeader.UserAgent] = "WO-Dowcipy/0.1.19 (https://vendor.example/)", [HttpRequestHeader.Accept] = "application/json" } }; }
+        private static TimeoutWebClient NewClient(int timeout) { return new TimeoutWebClient(timeout) { Encoding = Encoding.UTF8, Headers = { [HttpRequestHeader.UserAgent] = "WO-Dowcipy/" + AppInfo.Version + " (https://vendor.example/)", [HttpRequestHeader.Accept] = "application/json" } }; }
         /// <summary>
         /// Throws InvalidDataException on the first failed rule. On success it mutates info: both
         /// hashes are trimmed and lowercased and notes are cut to 1000 characters.

@@ -200,7 +200,7 @@ namespace RenvaTo
             PictureBox logo = new PictureBox { Image = BrandAssets.AppBitmap(80), Location = new Point(24, 24), Size = new Size(80, 80), SizeMode = PictureBoxSizeMode.Zoom };
             Controls.Add(logo);
             Controls.Add(ModernUi.Title("WO Dowcipy", 126, 26, 18F));
-            Controls.Add(new Label { Text = "Wersja 0.1.19", AutoSize = true, Location = new Point(128, 62), ForeColor = ModernUi.Muted, Font = new Font("Segoe UI", 9.5F) });
+            Controls.Add(new Label { Text = "Wersja " + AppInfo.Version, AutoSize = true, Location = new Point(128, 62), ForeColor = ModernUi.Muted, Font = new Font("Segoe UI", 9.5F) });
             Controls.Add(new Label { Text = "Lekki humor w tle, bez przeszkadzania w pracy.", Location = new Point(128, 84), Size = new Size(310, 38), ForeColor = ModernUi.Text, Font = new Font("Segoe UI", 9.5F) });
             Panel info = ModernUi.Card(24, 130, 422, 118);
             info.Controls.Add(new Label { Text = "Wydawca", AutoSize = true, Location = new Point(14, 13), ForeColor = ModernUi.Muted });

@@ -20,7 +20,7 @@ internal sealed class MainForm:TrayForm{
  private ListBox historyList; private Button updateButton,notificationQuick;
  private Button diagnosticsToggle, historyRecentTab, historyFavoriteTab, historyBlockedTab, historyCopy, historyShare, historyRemove, historyRestore, historyReplay;
  private int historyMode; private List<HistoryEntry> historyItems=new List<HistoryEntry>(); private bool syncing; private int currentPage;
- public MainForm(TrayAppContext app){this.app=app;Text="WO Dowcipy 0.1.19";Icon=BrandAssets.AppIcon();ClientSize=new Size(680,680);KeyPreview=true;
+ public MainForm(TrayAppContext app){this.app=app;Text="WO Dowcipy "+AppInfo.Version;Icon=BrandAssets.AppIcon();ClientSize=new Size(680,680);KeyPreview=true;
   PictureBox logo=new PictureBox{Image=BrandAssets.AppBitmap(42),Location=new Point(20,16),Size=new Size(42,42),SizeMode=PictureBoxSizeMode.Zoom};Controls.Add(logo);Controls.Add(ModernUi.Title("WO Dowcipy",74,15,19));Controls.Add(ModernUi.Hint("Lekki humor w tle, bez przeszkadzania w pracy",76,50));
   Button add=ModernUi.Primary("＋  Dodaj dowcip",526,18,134,34);add.Click+=(s,e)=>app.ShowAdd();Controls.Add(add);
   nav[0]=NavButton("Start",20,78,112,36,0);nav[1]=NavButton("Dowcipy",140,78,112,36,1);nav[2]=NavButton("Ustawienia",260,78,125,36,2);nav[3]=NavButton("Historia",393,78,112,36,3);Controls.AddRange(nav);

@@ -21,7 +21,7 @@ namespace RenvaTo
     sealed class JokeBuffer : IDisposable
     {
         const int RefillAtCount = 3;
-        const int OfflineCacheTarget = 10;
+        const int OfflineCacheTarget = OfflineJokeCache.TargetCount;
 
         readonly ApiClient api;
         readonly RecentTracker recent;
