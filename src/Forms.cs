@@ -32,7 +32,7 @@ namespace RenvaTo
             Padding = new Padding(0);
 
             PictureBox icon = new PictureBox { Image = BrandAssets.AppBitmap(28), Location = new Point(12, 10), Size = new Size(28, 28), SizeMode = PictureBoxSizeMode.Zoom };
-            Label textPreview = new Label { Text = "WO Dowcipy", ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 9.5F), AutoSize = true, Location = new Point(44, 11) };
+            Label title = new Label { Text = "WO Dowcipy", ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 9.5F), AutoSize = true, Location = new Point(44, 11) };
             Label ratingText = new Label { Text = "Jak oceniasz ten dowcip?", ForeColor = Color.Gainsboro, Font = new Font("Segoe UI", 9F), AutoSize = true, Location = new Point(44, 34) };
             Button close = MakeAction("×", 247, 7, 28, 28, 11F);
             close.BackColor = panelBack;
@@ -53,7 +53,7 @@ namespace RenvaTo
             share.Click += delegate { autoClose.Stop(); app.ShareJoke(joke.text); Close(); };
             Button next = MakeAction("Następny", 196, 106, 78, 32, 9F);
             next.Click += delegate { Close(); app.PlayNext(true); };
-            Controls.AddRange(new Control[] { icon, textPreview, ratingText, close, fav, up, down, copy, share, next, report });
+            Controls.AddRange(new Control[] { icon, title, ratingText, close, fav, up, down, copy, share, next, report });
 
             ToolTip tips = new ToolTip();
             tips.SetToolTip(fav, "Dodaj do ulubionych");
@@ -63,7 +63,7 @@ namespace RenvaTo
             tips.SetToolTip(share, "Otwórz panel udostępniania Windows");
             tips.SetToolTip(next, "Neutralnie pomiń i opowiedz następny");
             tips.SetToolTip(report, "Zgłoś problem z dowcipem");
-            Shown += delegate { PositionBottomRight(); };
+            Shown += delegate { PositionNearTray(); };
             autoClose = new Timer();
             autoClose.Interval = 5000;
             autoClose.Tick += delegate { autoClose.Stop(); Close(); };
@@ -121,7 +121,7 @@ namespace RenvaTo
             Close();
             appRef.ShowReport(jokeRef);
         }
-        private void PositionBottomRight() { TrayWindow.PositionNearTray(this); }
+        private void PositionNearTray() { TrayWindow.PositionNearTray(this); }
         protected override void Dispose(bool disposing)
         {
             if (disposing && autoClose != null) autoClose.Dispose();
@@ -267,9 +267,9 @@ namespace RenvaTo
             Controls.Add(content);
             Panel terms = ModernUi.Card(20, 317, 540, 145);
             rights = new CheckBox { Text="Oświadczam, że jestem autorem dowcipu lub mam prawo go udostępnić,\r\ni udzielam bezpłatnej, niewyłącznej licencji zgodnie z zasadami.", Location=new Point(14,12), Size=new Size(510,45), ForeColor=ModernUi.Text };
-            LinkLabel terms2 = new LinkLabel { Text="Zasady dodawania treści", AutoSize=true, Location=new Point(34,65), LinkColor=ModernUi.Accent, ActiveLinkColor=ModernUi.AccentHover };
-            terms2.LinkClicked += delegate { using (JokeTermsForm form = new JokeTermsForm()) { form.ShowDialog(this); } };
-            terms.Controls.AddRange(new Control[] { rights, terms2, new Label{Text="Nie wpisuj danych osobowych, reklam ani linków.", AutoSize=true, Location=new Point(34,94), ForeColor=ModernUi.Muted}, new Label{Text="Zasady: 2026-08-23", AutoSize=true, Location=new Point(405,115), ForeColor=ModernUi.Muted, Font=new Font("Segoe UI",8F)} });
+            LinkLabel termsLink = new LinkLabel { Text="Zasady dodawania treści", AutoSize=true, Location=new Point(34,65), LinkColor=ModernUi.Accent, ActiveLinkColor=ModernUi.AccentHover };
+            termsLink.LinkClicked += delegate { using (JokeTermsForm form = new JokeTermsForm()) { form.ShowDialog(this); } };
+            terms.Controls.AddRange(new Control[] { rights, termsLink, new Label{Text="Nie wpisuj danych osobowych, reklam ani linków.", AutoSize=true, Location=new Point(34,94), ForeColor=ModernUi.Muted}, new Label{Text="Zasady: 2026-08-23", AutoSize=true, Location=new Point(405,115), ForeColor=ModernUi.Muted, Font=new Font("Segoe UI",8F)} });
             Controls.Add(terms);
             Button cancel = ModernUi.Secondary("Anuluj", 356, 480, 94, 36); cancel.Click += delegate{DialogResult=DialogResult.Cancel;Close();};
             add = ModernUi.Primary("Dodaj", 460, 480, 100, 36); add.Click += AddClick; add.Enabled=false; Controls.AddRange(new Control[]{cancel,add});

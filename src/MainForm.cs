@@ -37,11 +37,11 @@ internal sealed class MainForm:TrayForm{
  /// </summary>
  private Panel Page(){return new Panel{Location=new Point(20,126),Size=new Size(640,530),BackColor=ModernUi.Page};}
  private Panel BuildStartPage(){Panel p=Page();
-  Panel status=ModernUi.Card(0,0,640,84);
+  Panel statusCard=ModernUi.Card(0,0,640,84);
   statusAccent=new Panel{Location=new Point(0,0),Size=new Size(5,84),BackColor=ModernUi.Accent};
   statusTitle=new Label{Text="Uruchamianie…",AutoSize=true,ForeColor=ModernUi.Text,Location=new Point(20,12),Font=new Font("Segoe UI Semibold",11)};
-  this.status=new Label{Text="Przygotowuję program",AutoEllipsis=true,ForeColor=ModernUi.Muted,Location=new Point(20,39),Size=new Size(600,20),Font=new Font("Segoe UI",9.5f)};
-  status.Controls.AddRange(new Control[]{statusAccent,statusTitle,this.status});status.Controls.Add(ModernUi.Hint("Możesz zamknąć okno — WO Dowcipy pozostanie w trayu.",20,62));p.Controls.Add(status);
+  status=new Label{Text="Przygotowuję program",AutoEllipsis=true,ForeColor=ModernUi.Muted,Location=new Point(20,39),Size=new Size(600,20),Font=new Font("Segoe UI",9.5f)};
+  statusCard.Controls.AddRange(new Control[]{statusAccent,statusTitle,status});statusCard.Controls.Add(ModernUi.Hint("Możesz zamknąć okno — WO Dowcipy pozostanie w trayu.",20,62));p.Controls.Add(statusCard);
   // The false and true arguments separate "tell now" from "next"; PlayNext decides what that
   // difference means.
   Button now=ModernUi.Primary("😂  Opowiedz teraz",0,100,392,50);now.Font=new Font("Segoe UI Semibold",11);now.Click+=(s,e)=>app.PlayNext(false);
@@ -49,9 +49,9 @@ internal sealed class MainForm:TrayForm{
   Panel info=ModernUi.Card(0,166,640,132);info.Controls.Add(ModernUi.Title("Aktualne ustawienia",16,12,10.5f));
   info.Controls.Add(InfoTile("DOWCIPY",out startPoolsValue,16,46,190,66));info.Controls.Add(InfoTile("CZĘSTOTLIWOŚĆ",out startIntervalValue,224,46,190,66));info.Controls.Add(InfoTile("POWIADOMIENIE",out startNotificationValue,432,46,190,66));p.Controls.Add(info);
   Panel quick=quickControls=ModernUi.Card(0,314,640,78);quick.Controls.Add(ModernUi.Title("Szybkie sterowanie",16,10,10));
-  Button pause=ModernUi.Secondary("⏸ Pauza 1 godzinę",16,36,166,32);pause.Click+=(s,e)=>app.PauseOneHour();Button disableToday=ModernUi.Secondary("🌙 Pauza do jutra",190,36,166,32);disableToday.Click+=(s,e)=>app.PauseUntilTomorrow();
+  Button pause=ModernUi.Secondary("⏸ Pauza 1 godzinę",16,36,166,32);pause.Click+=(s,e)=>app.PauseOneHour();Button pauseUntilTomorrow=ModernUi.Secondary("🌙 Pauza do jutra",190,36,166,32);pauseUntilTomorrow.Click+=(s,e)=>app.PauseUntilTomorrow();
   notificationQuick=ModernUi.Secondary("🔔 Powiadomienie: włączone",364,36,260,32);notificationQuick.Click+=(s,e)=>app.ToggleNotifications();
-  quick.Controls.AddRange(new Control[]{pause,disableToday,notificationQuick});p.Controls.Add(quick);
+  quick.Controls.AddRange(new Control[]{pause,pauseUntilTomorrow,notificationQuick});p.Controls.Add(quick);
   Panel updatePanel=updateCard=ModernUi.Card(0,408,640,48);
   updateSummary=new Label{Text="Aktualizacje: nie sprawdzono.",AutoEllipsis=true,Location=new Point(16,15),Size=new Size(435,20),ForeColor=ModernUi.Muted};
   updateButton=ModernUi.Secondary("Sprawdź",468,8,156,32);updateButton.Click+=(s,e)=>app.CheckOrDownloadUpdate();
@@ -63,10 +63,10 @@ internal sealed class MainForm:TrayForm{
   diagnosticsCard.Controls.Add(ModernUi.Title("Diagnostyka techniczna",16,12,10.5f));
   Button closeDiagnostics=ModernUi.Secondary("×  Zamknij",500,9,124,30);closeDiagnostics.Click+=(s,e)=>SetDiagnosticsExpanded(false);
   diagnosticsSummary=new Label{Location=new Point(16,47),Size=new Size(608,92),ForeColor=ModernUi.Muted,Font=new Font("Segoe UI",8.7f)};
-  Button diagnostics=ModernUi.Secondary("Sprawdź API",16,158,186,34);diagnostics.Click+=(s,e)=>app.TestApiConnection();
+  Button testApi=ModernUi.Secondary("Sprawdź API",16,158,186,34);testApi.Click+=(s,e)=>app.TestApiConnection();
   Button folder=ModernUi.Secondary("Folder danych",218,158,186,34);folder.Click+=(s,e)=>app.OpenDataDirectory();
   Button openLog=ModernUi.Secondary("Otwórz dziennik",420,158,204,34);openLog.Click+=(s,e)=>app.OpenLogFile();
-  diagnosticsCard.Controls.AddRange(new Control[]{closeDiagnostics,diagnosticsSummary,diagnostics,folder,openLog});diagnosticsCard.Visible=false;p.Controls.Add(diagnosticsCard);
+  diagnosticsCard.Controls.AddRange(new Control[]{closeDiagnostics,diagnosticsSummary,testApi,folder,openLog});diagnosticsCard.Visible=false;p.Controls.Add(diagnosticsCard);
   return p;}
  private Panel BuildJokesPage(){Panel p=Page();
   Panel pools=ModernUi.Card(0,0,640,116);pools.Controls.Add(ModernUi.Title("Jakie dowcipy?",16,12,10.5f));pools.Controls.Add(ModernUi.Hint("Wybierz jedną lub kilka pul. Zmiany zapisują się automatycznie.",16,36));

@@ -36,8 +36,8 @@ namespace RenvaTo
             ClientSize = new System.Drawing.Size(620, 650);
             Controls.Add(ModernUi.Title("Ustawienia", 20, 18, 16));
             Controls.Add(ModernUi.Hint("Najważniejsze opcje w jednym miejscu", 22, 51));
-            var p = ModernUi.Card(20, 82, 580, 145);
-            p.Controls.Add(ModernUi.Title("Program", 14, 10, 10.5f));
+            var generalCard = ModernUi.Card(20, 82, 580, 145);
+            generalCard.Controls.Add(ModernUi.Title("Program", 14, 10, 10.5f));
             autostart = C("Uruchamiaj z Windowsem", 16, 44, original.Autostart);
             notifications = C("Powiadomienie po dowcipie", 290, 44, original.NotificationsEnabled);
             quiet = C("Godziny ciszy", 16, 84, original.QuietEnabled);
@@ -45,12 +45,12 @@ namespace RenvaTo
             // hour.
             quietFrom = N(160, 80, original.QuietFromHour, 0, 23);
             quietTo = N(275, 80, original.QuietToHour, 0, 23);
-            p.Controls.Add(new Label { Text = "od", AutoSize = true, Location = new System.Drawing.Point(136, 84), ForeColor = ModernUi.Muted });
-            p.Controls.Add(new Label { Text = "do", AutoSize = true, Location = new System.Drawing.Point(252, 84), ForeColor = ModernUi.Muted });
-            p.Controls.AddRange(new Control[] { autostart, notifications, quiet, quietFrom, quietTo }); Controls.Add(p);
+            generalCard.Controls.Add(new Label { Text = "od", AutoSize = true, Location = new System.Drawing.Point(136, 84), ForeColor = ModernUi.Muted });
+            generalCard.Controls.Add(new Label { Text = "do", AutoSize = true, Location = new System.Drawing.Point(252, 84), ForeColor = ModernUi.Muted });
+            generalCard.Controls.AddRange(new Control[] { autostart, notifications, quiet, quietFrom, quietTo }); Controls.Add(generalCard);
 
-            var v = ModernUi.Card(20, 239, 580, 185);
-            v.Controls.Add(ModernUi.Title("Głos", 14, 10, 10.5f));
+            var voiceCard = ModernUi.Card(20, 239, 580, 185);
+            voiceCard.Controls.Add(ModernUi.Title("Głos", 14, 10, 10.5f));
             // Any engine value other than "sapi" selects the online voice, but saving writes only
             // "sapi" or "edge".
             neural = new RadioButton { Text = "Naturalny głos online", AutoSize = true, Location = new System.Drawing.Point(16, 44), Checked = original.SpeechEngine != "sapi", ForeColor = ModernUi.Text };
@@ -62,16 +62,16 @@ namespace RenvaTo
             // The voice pair sits in its own panel, so choosing a voice does not uncheck the engine.
             var gender = new Panel { Location = new System.Drawing.Point(10, 73), Size = new System.Drawing.Size(320, 38), BackColor = ModernUi.Surface };
             gender.Controls.AddRange(new Control[] { female, male });
-            v.Controls.AddRange(new Control[] { neural, sapi, gender });
-            v.Controls.Add(new Label { Text = "Głośność", AutoSize = true, Location = new System.Drawing.Point(16, 128), ForeColor = ModernUi.Muted });
-            volume = N(95, 124, original.SpeechVolume, 0, 100); v.Controls.Add(volume);
-            v.Controls.Add(new Label { Text = "Bufor głosu", AutoSize = true, Location = new System.Drawing.Point(250, 128), ForeColor = ModernUi.Muted });
+            voiceCard.Controls.AddRange(new Control[] { neural, sapi, gender });
+            voiceCard.Controls.Add(new Label { Text = "Głośność", AutoSize = true, Location = new System.Drawing.Point(16, 128), ForeColor = ModernUi.Muted });
+            volume = N(95, 124, original.SpeechVolume, 0, 100); voiceCard.Controls.Add(volume);
+            voiceCard.Controls.Add(new Label { Text = "Bufor głosu", AutoSize = true, Location = new System.Drawing.Point(250, 128), ForeColor = ModernUi.Muted });
             // The buffer size is limited to between 2 and 5.
-            buffer = N(338, 124, original.SpeechBufferSize, 2, 5); v.Controls.Add(buffer);
-            Controls.Add(v);
+            buffer = N(338, 124, original.SpeechBufferSize, 2, 5); voiceCard.Controls.Add(buffer);
+            Controls.Add(voiceCard);
 
-            var e = ModernUi.Card(20, 436, 580, 135);
-            e.Controls.Add(ModernUi.Title("Nie pokazuj tematów", 14, 10, 10.5f));
+            var exclusions = ModernUi.Card(20, 436, 580, 135);
+            exclusions.Controls.Add(ModernUi.Title("Nie pokazuj tematów", 14, 10, 10.5f));
             exOffice = ModernUi.Chip("Biuro", 16, 46, 92, original.ExcludeOffice);
             exSchool = ModernUi.Chip("Szkoła", 116, 46, 92, original.ExcludeSchool);
             exInternet = ModernUi.Chip("Internet / gry", 216, 46, 120, original.ExcludeInternetGames);
@@ -80,8 +80,8 @@ namespace RenvaTo
             exAlcohol = ModernUi.Chip("Alkohol", 16, 84, 92, original.ExcludeAlcohol);
             exReligion = ModernUi.Chip("Religia", 116, 84, 92, original.ExcludeReligion);
             exPolitics = ModernUi.Chip("Polityka", 216, 84, 92, original.ExcludePolitics);
-            e.Controls.AddRange(new Control[] { exOffice, exSchool, exInternet, exRel, exFamily, exAlcohol, exReligion, exPolitics });
-            Controls.Add(e);
+            exclusions.Controls.AddRange(new Control[] { exOffice, exSchool, exInternet, exRel, exFamily, exAlcohol, exReligion, exPolitics });
+            Controls.Add(exclusions);
 
             var cancel = ModernUi.Secondary("Anuluj", 394, 592, 96, 38);
             // Result stays unset on cancel, so callers must check DialogResult before reading it.

@@ -31,8 +31,8 @@ namespace RenvaTo
         {
             // Only checks that the SAPI class is registered; the voice itself is created later on
             // each worker thread.
-            var progId = Type.GetTypeFromProgID("SAPI.SpVoice");
-            if (progId == null)
+            var voiceType = Type.GetTypeFromProgID("SAPI.SpVoice");
+            if (voiceType == null)
             {
                 throw new InvalidOperationException(AppLanguage.T(
                     "Brak syntezatora mowy Windows SAPI.",
@@ -170,8 +170,8 @@ namespace RenvaTo
             {
                 // Hex LCIDs for SAPI's attribute filter: 409 is en-US and 415 is pl-PL, so every
                 // non-English language falls back to Polish.
-                string ids = AppLanguage.Normalize(language) == "en" ? "409" : "415";
-                voices = voiceType.InvokeMember("GetVoices", BindingFlags.InvokeMethod, null, voice, new object[] { "Language=" + ids, "" });
+                string lcid = AppLanguage.Normalize(language) == "en" ? "409" : "415";
+                voices = voiceType.InvokeMember("GetVoices", BindingFlags.InvokeMethod, null, voice, new object[] { "Language=" + lcid, "" });
                 if (voices == null) return;
                 Type collectionType = voices.GetType();
                 int count = Convert.ToInt32(collectionType.InvokeMember("Count", BindingFlags.GetProperty, null, voices, null));
