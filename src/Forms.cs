@@ -115,11 +115,9 @@ namespace RenvaTo
         {
             closingForReport = true;
             autoClose.Stop();
-            TrayAppContext appRef = app;
-            JokeItem jokeRef = joke;
             Hide();
             Close();
-            appRef.ShowReport(jokeRef);
+            app.ShowReport(joke);
         }
         private void PositionNearTray() { TrayWindow.PositionNearTray(this); }
         protected override void Dispose(bool disposing)

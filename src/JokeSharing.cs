@@ -116,9 +116,7 @@ namespace RenvaTo
             {
                 get
                 {
-                    Type type = typeof(DataTransferManager);
-                    object managerFactory = WindowsRuntimeMarshal.GetActivationFactory(type);
-                    return (IDataTransferManagerInterop)managerFactory;
+                    return (IDataTransferManagerInterop)WindowsRuntimeMarshal.GetActivationFactory(typeof(DataTransferManager));
                 }
             }
 

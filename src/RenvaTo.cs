@@ -303,8 +303,7 @@ namespace RenvaTo
                     List<JokeItem> allowed = new List<JokeItem>();
                     foreach (JokeItem item in jokes)
                         if (item != null && item.id > 0 && !jokeState.IsBlocked(item.id)) allowed.Add(item);
-                    int stored = offlineCache.AddRange(allowed);
-                    added += stored;
+                    added += offlineCache.AddRange(allowed);
                 }
                 // Stops at the first window that added anything, so wider exclusions are always
                 // preferred over repeats.

@@ -57,7 +57,6 @@ namespace RenvaTo
                 cancelled = false;
                 speaking = true;
             }
-            string textCopy = text;
             worker = new Thread(delegate()
             {
                 object voice = null;
@@ -86,7 +85,7 @@ namespace RenvaTo
                     TrySelectPreferredVoice(voice, voiceType, language);
                     // Flags 0 make Speak synchronous, so this thread stays busy until the text
                     // ends or a purge from SpeakAsyncCancelAll interrupts it.
-                    if (!cancelled && current == reading) voiceType.InvokeMember("Speak", BindingFlags.InvokeMethod, null, voice, new object[] { textCopy, 0 });
+                    if (!cancelled && current == reading) voiceType.InvokeMember("Speak", BindingFlags.InvokeMethod, null, voice, new object[] { text, 0 });
                 }
                 catch { }
                 finally

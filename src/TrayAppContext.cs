@@ -155,7 +155,7 @@ namespace RenvaTo {
         /// While paused, the next joke is due at the pause end. Otherwise it is due IntervalMinutes
         /// from now, for example 15 minutes at 10:00 gives 10:15.
         /// </summary>
-        private void ResetSchedule(){DateTime normal=DateTime.Now.AddMinutes(settings.IntervalMinutes);nextDue=IsPausedNow()?settings.PauseUntil:normal;}
+        private void ResetSchedule(){nextDue=IsPausedNow()?settings.PauseUntil:DateTime.Now.AddMinutes(settings.IntervalMinutes);}
         /// <summary>
         /// The checks run in priority order: disabled, paused, quiet, authorization, rate limit,
         /// fetching. A rate limit is reported only when there is no offline store to fall back on.
@@ -209,7 +209,7 @@ namespace RenvaTo {
         /// <summary>
         /// The pause ends at 08:00 on the next calendar day.
         /// </summary>
-        public void PauseUntilTomorrow(){DateTime tomorrow=DateTime.Today.AddDays(1).AddHours(8);SetPause(tomorrow);} 
+        public void PauseUntilTomorrow(){SetPause(DateTime.Today.AddDays(1).AddHours(8));}
         public void ToggleNotifications(){settings.NotificationsEnabled=!settings.NotificationsEnabled;settings.Save();if(!settings.NotificationsEnabled&&popup!=null&&!popup.IsDisposed)popup.Close();BuildTrayMenu();if(main!=null&&!main.IsDisposed)main.SyncFromSettings(settings);UpdateUi();}
         private void UpdateUi(){if(main!=null&&!main.IsDisposed)main.UpdateStatus(StatusText(),settings.Enabled,buffer.ReadyCount);}
         /// <summary>
